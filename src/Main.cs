@@ -126,6 +126,7 @@ public class Main : Script
             // Dropping the device and the init timer makes the next Tick find the wheel and
             // restart force feedback at once.
             wheel = null;
+            nextDeviceSearch = 0;
             ffb.Dispose();
             nextFfbInit = 0;
             IVGame.Console.Print("WheelMod: settings reloaded.");
