@@ -99,20 +99,28 @@ static int not_impl(void)
     return E_NOTIMPL;
 }
 
+/* Slots that succeed with nothing to do. */
+static int ok(void)
+{
+    return S_OK;
+}
+
 static int add_ref(Object *self)
 {
     return ++self->refs;
 }
 
-/* ---- IDirectInputEffect ---- */
-
-static int effect_release(Effect *self)
+/* Release of the DirectInput object and of effects; the device has its own. */
+static int release(Object *self)
 {
-    int refs = --self->base.refs;
+    int refs = --self->refs;
     if (refs == 0)
         free(self);
     return refs;
 }
+
+/* ---- IDirectInputEffect ---- */
+
 
 static int effect_set_parameters(Effect *self, DIEFFECT *eff, int flags)
 {
@@ -144,17 +152,11 @@ static int effect_get_status(Effect *self, int *status)
     return S_OK;
 }
 
-static int effect_ok(Effect *self)
-{
-    (void)self;
-    return S_OK;
-}
-
 static const Slot effect_vtbl[13] = {
-    SLOT(not_impl), SLOT(add_ref), SLOT(effect_release),
+    SLOT(not_impl), SLOT(add_ref), SLOT(release),
     SLOT(not_impl), SLOT(not_impl), SLOT(not_impl),          /* Initialize, GetEffectGuid, GetParameters */
     SLOT(effect_set_parameters), SLOT(effect_start), SLOT(effect_stop),
-    SLOT(effect_get_status), SLOT(effect_ok), SLOT(effect_ok), /* GetEffectStatus, Download, Unload */
+    SLOT(effect_get_status), SLOT(ok), SLOT(ok), /* GetEffectStatus, Download, Unload */
     SLOT(not_impl)                                           /* Escape */
 };
 
@@ -199,13 +201,6 @@ static int device_get_state(Object *self, int cb, void *data)
 {
     (void)self;
     memset(data, 0, (size_t)cb);
-    return S_OK;
-}
-
-static int device_set_data_format(Object *self, void *fmt)
-{
-    (void)self;
-    (void)fmt;
     return S_OK;
 }
 
@@ -255,37 +250,23 @@ static int device_send_ff_command(Object *self, int cmd)
     return S_OK;
 }
 
-static int device_poll(Object *self)
-{
-    (void)self;
-    return S_OK;
-}
-
 static const Slot device_vtbl[32] = {
     SLOT(not_impl), SLOT(add_ref), SLOT(device_release),
     SLOT(not_impl), SLOT(not_impl), SLOT(not_impl),          /* GetCapabilities, EnumObjects, GetProperty */
     SLOT(device_set_property), SLOT(device_acquire), SLOT(device_unacquire),
     SLOT(device_get_state), SLOT(not_impl),                  /* GetDeviceState, GetDeviceData */
-    SLOT(device_set_data_format), SLOT(not_impl),            /* SetDataFormat, SetEventNotification */
+    SLOT(ok), SLOT(not_impl),                                /* SetDataFormat, SetEventNotification */
     SLOT(device_set_cooperative_level), SLOT(device_get_object_info),
     SLOT(not_impl), SLOT(not_impl), SLOT(not_impl),          /* GetDeviceInfo, RunControlPanel, Initialize */
     SLOT(device_create_effect), SLOT(not_impl), SLOT(not_impl), /* CreateEffect, EnumEffects, GetEffectInfo */
     SLOT(device_get_ff_state), SLOT(device_send_ff_command),
     SLOT(not_impl), SLOT(not_impl),                          /* EnumCreatedEffectObjects, Escape */
-    SLOT(device_poll),
+    SLOT(ok),                                                /* Poll */
     SLOT(not_impl), SLOT(not_impl), SLOT(not_impl),          /* SendDeviceData .. GetImageInfo */
     SLOT(not_impl), SLOT(not_impl), SLOT(not_impl)
 };
 
 /* ---- IDirectInput8W ---- */
-
-static int di_release(Object *self)
-{
-    int refs = --self->refs;
-    if (refs == 0)
-        free(self);
-    return refs;
-}
 
 static int di_create_device(Object *self, const GUID *guid, void **dev, void *outer)
 {
@@ -323,7 +304,7 @@ static int di_enum_devices(Object *self, int devType, int (*cb)(void *ddi, void 
 }
 
 static const Slot di_vtbl[11] = {
-    SLOT(not_impl), SLOT(add_ref), SLOT(di_release),
+    SLOT(not_impl), SLOT(add_ref), SLOT(release),
     SLOT(di_create_device), SLOT(di_enum_devices),
     SLOT(not_impl), SLOT(not_impl), SLOT(not_impl),          /* GetDeviceStatus, RunControlPanel, Initialize */
     SLOT(not_impl), SLOT(not_impl), SLOT(not_impl)           /* FindDevice, EnumDevicesBySemantics, ConfigureDevices */
