@@ -235,7 +235,7 @@ public class Main : Script
     void UpdateButtons()
     {
         if (wheel == null) return;
-        if (!enabled || !playerDriving || !controlOn)
+        if (!playerDriving || !controlOn)
         {
             buttons.ReleaseAll();
             return;
@@ -522,6 +522,7 @@ public class Main : Script
                 veh.VehicleFlags3.RightIndicator = (bt & 2) != 0;
                 veh.VehicleFlags3.HazardLights = (bt & 4) != 0;
                 veh.VehicleFlags3.IndicatorLights = (bt & 8) != 0;
+                indicatorWasSet = true;
             }
             else if (ind != 0 || hz || indicatorWasSet)
             {

@@ -50,7 +50,8 @@ namespace Tests
             Assert.False(Car.SirenOn);
             Press(9);
             Assert.True(Car.InteriorLight);
-            Assert.Contains("subtitle: Wheel OFF", Run("button 10 down", "frames 1"));
+            Assert.Contains("subtitle: Wheel OFF", Run("button 10 down", "frames 1", "button 10 up", "frames 1"));
+            Assert.Contains("subtitle: Wheel ON", Run("button 10 down", "frames 1"));
         }
 
         [Fact]

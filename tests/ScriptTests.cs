@@ -77,7 +77,8 @@ namespace Tests
             Assert.True(Car.VehicleFlags3.LeftIndicator && Car.VehicleFlags3.HazardLights);
             Assert.False(Car.VehicleFlags3.RightIndicator || Car.VehicleFlags3.IndicatorLights);
             Assert.Contains("blink test off", Run("console wheelmod_blink 16"));
-            Assert.Contains("blink test off", Run("console wheelmod_blink off"));
+            Assert.Contains("blink test off", Run("console wheelmod_blink off", "frames 1"));
+            Assert.False(Car.VehicleFlags3.LeftIndicator || Car.VehicleFlags3.RightIndicator || Car.VehicleFlags3.HazardLights || Car.VehicleFlags3.IndicatorLights);
         }
 
         [Fact]
