@@ -385,7 +385,8 @@ namespace WheelMod
             if (!Ready) return;
             // During a kick the requested force is replaced: kickMagnitude 3000 becomes force 0.3
             // and then magnitude -3000.
-            if (Environment.TickCount < kickUntil) force = kickMagnitude / 10000f;
+            if (kickUntil != 0 && Environment.TickCount - kickUntil < 0) force = kickMagnitude / 10000f;
+            else kickUntil = 0;
             // The sign is inverted and the value scaled to ±10000: force 0.25 gives -2500, and 1.5
             // clamps to -10000.
             int magnitude = -(int)(force * 10000f);

@@ -21,7 +21,7 @@ public class Main : Script
     volatile bool playerDriving;
     float carSpeed;
     bool wheelTookOver = false;
-    float takeoverRefSteer = -1f;
+    float takeoverRefSteer = -2f;
     bool reversing;
     int selGear = 1;              // -1 R, 0 N, 1.. forward
     int maxGears = 5;
@@ -148,7 +148,7 @@ public class Main : Script
         RegisterConsoleCommand("wheelmod_ffbtest", args =>
         {
             int strength = 6000;
-            if (args != null && args.Length > 0) int.TryParse(args[0], out strength);
+            if (args != null && args.Length > 0 && int.TryParse(args[0], out int n)) strength = n;
             IVGame.Console.Print("WheelMod: " + ffb.Kick(strength));
         });
         IVGame.Console.Print("WheelMod loaded. F6 = status window, F7 = wheel on/off, F8 = button setup, F9 = display. Settings: " + iniPath);
@@ -206,7 +206,7 @@ public class Main : Script
         if (!inCar && playerDriving)
         {
             wheelTookOver = false;
-            takeoverRefSteer = -1f;
+            takeoverRefSteer = -2f;
             reversing = false;
             selGear = 1;
         }
@@ -558,7 +558,7 @@ public class Main : Script
             {
                 // The wheel position is recorded on the first frame. Control passes once the wheel
                 // moves 0.05 from it or a pedal goes past 0.1.
-                if (takeoverRefSteer < -0.5f) takeoverRefSteer = inSteer;
+                if (takeoverRefSteer < -1.5f) takeoverRefSteer = inSteer;
                 if (Math.Abs(inSteer - takeoverRefSteer) > 0.05f || inThrottle > 0.1f || inBrake > 0.1f)
                     wheelTookOver = true;
             }

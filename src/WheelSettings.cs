@@ -190,6 +190,8 @@ namespace WheelMod
             if (k.StartsWith("pov") ||
                 (k.StartsWith("button") && k.Length > 6 && char.IsDigit(k[6])))
             {
+                // Button03 is stored as button3, the key Save and the mapper look up.
+                if (k.StartsWith("button") && int.TryParse(k.Substring(6), out int n)) k = "button" + n;
                 // An empty value stores "none".
                 ButtonMap[k] = (v.Length == 0 ? "none" : v);
                 return;

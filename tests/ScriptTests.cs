@@ -23,13 +23,14 @@ namespace Tests
         [Fact]
         public void AnEditedIniIsReadBadValuesKeepDefaultsAndItIsRewritten()
         {
-            Load("SteeringRatio=abc", "GearboxMode=auto", "Button7=Key:F ; camera", "PovUp=", "ShiftUpButton=x", "FfbGain=0.5");
+            Load("SteeringRatio=abc", "GearboxMode=auto", "Button7=Key:F ; camera", "Button01=Horn", "PovUp=", "ShiftUpButton=x", "FfbGain=0.5");
             string ini = File.ReadAllText(Ini);
             Assert.Contains("SteeringRatio=6 ", ini);
             Assert.Contains("ShiftUpButton=2 ", ini);
             Assert.Contains("GearboxMode=Automatic ", ini);
             Assert.Contains("FfbGain=0.5 ", ini);
             Assert.Contains("Button7=Key:F\n", ini);
+            Assert.Contains("Button1=Horn\n", ini);
             Assert.Contains("PovUp=none", ini);
         }
 
