@@ -83,7 +83,7 @@ public class Main : Script
     int lastIndicator, blinkStart;
 
     /// <summary>Max speed of each gear in m/s, straight from the car's handling file. Index 1..7.</summary>
-    float[] GearSpeeds(IVSDKDotNet.IVVehicle veh)
+    float[] GearSpeeds(IVVehicle veh)
     {
         // If the handling data is missing or throws, the previous values stay. Index 0 is unused.
         try
@@ -429,11 +429,11 @@ public class Main : Script
         {
             // A configured peak in degrees wins. Otherwise a handling value above 1.5 is taken as
             // degrees and anything smaller as radians.
-            float peakDeg = cfg.SatPeakDeg > 0f ? cfg.SatPeakDeg * (float)Math.PI / 180f
+            float peakRad = cfg.SatPeakDeg > 0f ? cfg.SatPeakDeg * (float)Math.PI / 180f
                             : tractionPeakRaw > 1.5f ? tractionPeakRaw * (float)Math.PI / 180f : tractionPeakRaw;   // handling.dat stores degrees
             // Anything outside 0.1..0.6 rad falls back to 0.3 rad.
-            if (peakDeg < 0.1f || peakDeg > 0.6f) peakDeg = 0.3f;   // ~17 deg
-            this.peakDeg = peakDeg * 180f / (float)Math.PI;
+            if (peakRad < 0.1f || peakRad > 0.6f) peakRad = 0.3f;   // ~17 deg
+            peakDeg = peakRad * 180f / (float)Math.PI;
 
             // Adds a lateral speed from yaw, 1.3 per rad/s, to the body's sideways speed.
             float vLat = carLat + yawRight * 1.3f;
@@ -452,7 +452,7 @@ public class Main : Script
             // Lightening applies only once a front wheel has reported ground contact for this car,
             // so a car whose flags never show contact keeps full feel.
             float air = cfg.AirMakesLight && seenGrounded && frontWheels > 0 ? frontGrounded : 1f;
-            fSat = cfg.SatGain * SatCurve(slip / peakDeg) * speedFull * air;
+            fSat = cfg.SatGain * SatCurve(slip / peakRad) * speedFull * air;
 
             float rRoll = rollRate - rollRateSmooth;
             // Only fast roll changes remain after subtracting the slow average; 40 deg/s of
