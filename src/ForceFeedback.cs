@@ -202,24 +202,24 @@ namespace WheelMod
                 // and product name at 560 (40 plus 260 UTF-16 characters).
                 string inst = Marshal.PtrToStringUni(lpddi + 40);
                 string prod = Marshal.PtrToStringUni(lpddi + 560);
-                byte[] pid = new byte[16]; Marshal.Copy(lpddi + 20, pid, 0, 16);
+                byte[] prodGuid = new byte[16]; Marshal.Copy(lpddi + 20, prodGuid, 0, 16);
                 // The first DWORD of the product GUID holds the USB IDs, VID in the low word and
                 // PID in the high word: 0x12345678 reads as VID 5678, PID 1234.
-                uint vp = BitConverter.ToUInt32(pid, 0);
+                uint vp = BitConverter.ToUInt32(prodGuid, 0);
                 SeenDevices.Add(inst + " / " + prod + "  (VID " + (vp & 0xFFFF).ToString("X4") + " PID " + (vp >> 16).ToString("X4") + ")");
             }
             catch { }
-            byte[] info = new byte[16]; byte[] inst4 = new byte[16];
-            Marshal.Copy(lpddi + 4, info, 0, 16);
-            Marshal.Copy(lpddi + 20, inst4, 0, 16);
-            uint vidpid = BitConverter.ToUInt32(inst4, 0);
+            byte[] instanceGuid = new byte[16]; byte[] productGuid = new byte[16];
+            Marshal.Copy(lpddi + 4, instanceGuid, 0, 16);
+            Marshal.Copy(lpddi + 20, productGuid, 0, 16);
+            uint vidpid = BitConverter.ToUInt32(productGuid, 0);
             // Only the first match is kept; enumeration continues so SeenDevices lists every
             // attached device.
             if (!found && (vidpid & 0xFFFF) == wantVid && (vidpid >> 16) == wantPid)
             {
-                // info holds the instance GUID from offset 4, which CreateDevice takes; the test
+                // instanceGuid holds the GUID from offset 4, which CreateDevice takes; the test
                 // uses the product GUID at offset 20.
-                foundGuid = new Guid(info);
+                foundGuid = new Guid(instanceGuid);
                 found = true;
             }
             return 1; // DIENUM_CONTINUE
@@ -376,7 +376,7 @@ namespace WheelMod
         }
 
         public int DirectionValue = 1;
-        public int EffectDurationUs = -1;         // -1 = INFINITE
+        public int EffectDurationUs = INFINITE;
         public string AxisInfo = "";
         public List<string> SeenDevices = new List<string>();
 
