@@ -153,8 +153,8 @@ namespace WheelMod
                 string val = line.Substring(eq + 1).Trim();
                 // A ';' anywhere in a value starts a comment, so values cannot contain one. '#'
                 // only counts at the start of a line.
-                int hash = val.IndexOf(';');
-                if (hash >= 0) val = val.Substring(0, hash).Trim();
+                int comment = val.IndexOf(';');
+                if (comment >= 0) val = val.Substring(0, comment).Trim();
                 // A value that fails to parse leaves that field as it was, and the remaining lines
                 // are still read.
                 try { s.Apply(key, val); }
